@@ -134,10 +134,13 @@ namespace TerraCommercialUninstall
             string tempBat = Path.Combine(Path.GetTempPath(), "terra_comm_uninst_" + Guid.NewGuid().ToString("N") + ".cmd");
             // When purgeData is false this is empty and the script has no data line.
             string dataClear = purgeData ? @"if exist """ + exeDir + @"\data"" rmdir /s /q """ + exeDir + @"\data""" + "\r\n" : "";
-            // "ping -n 3" takes about two seconds. Plain rmdir removes the folder only if it is
-            // empty, so a kept data folder survives, and "%~f0" is the script's own full path.
+            // "chcp 65001" makes cmd read the lines after it as UTF-8, the encoding the script is
+            // written in, so non-ASCII paths survive. "ping -n 3" takes about two seconds. Plain
+            // rmdir removes the folder only if it is empty, so a kept data folder survives, and
+            // "%~f0" is the script's own full path.
             string batch =
                 "@echo off\r\n" +
+                "chcp 65001 >nul\r\n" +
                 "ping 127.0.0.1 -n 3 >nul\r\n" +
                 @"if exist """ + exeDir + @"\_internal"" rmdir /s /q """ + exeDir + @"\_internal""" + "\r\n" +
                 @"if exist """ + exeDir + @"\TerraCommercial.exe"" del /f /q """ + exeDir + @"\TerraCommercial.exe""" + "\r\n" +
@@ -154,9 +157,6 @@ namespace TerraCommercialUninstall
             psi.WindowStyle = ProcessWindowStyle.Hidden;
             psi.UseShellExecute = false;
             psi.WorkingDirectory = Path.GetTempPath();
-            // The script is not awaited; this process goes on to show the message and exit while
-            // the script waits.
-            Process.Start(psi);
 
             if (!silent)
             {
@@ -166,6 +166,10 @@ namespace TerraCommercialUninstall
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
             }
+
+            // Started only once the message is closed and not awaited; this process exits while
+            // the script waits.
+            Process.Start(psi);
 
             // Every path through Main returns 0, including cancellation.
             return 0;

@@ -6,14 +6,15 @@ exe=$root/bin/Debug/net48/Uninstall.exe
 export PATH=$root/stubs:$PATH
 fails=0
 
-# A fresh HOME holding the shortcut, the start-menu folder and the registry key, and an install folder.
+# A fresh HOME holding the shortcut, the start-menu folder and the registry key, and an install folder
+# named $1 (app by default).
 setup() {
     t=$(mktemp -d)
     export HOME=$t/home TMPDIR=$t/tmp
     lnk="$HOME/Desktop/Terra 商业版.lnk"
     menu="$HOME/.config/Microsoft\\Windows\\Start Menu\\Programs\\Terra Commercial"
     key=$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/terracommercial
-    app=$t/app
+    app=$t/${1:-app}
     mkdir -p "$HOME/Desktop" "$menu" "$key" "$app/_internal" "$app/data" "$TMPDIR"
     touch "$lnk" "$menu/Terra.lnk" "$app/_internal/lib" "$app/data/keep" "$app/TerraCommercial.exe"
     echo '<values><value name="DisplayName" type="string">Terra</value></values>' > "$key/values.xml"
@@ -48,9 +49,9 @@ wait $running; killed=$?
 check "J1 /S stops the program, removes all but data/ and the folder" \
     '[ $rc = 0 ] && [ $killed = 137 ] && removed && [ -e "$app/data/keep" ]'
 
-setup
+setup 商业版
 mono "$app/Uninstall.exe" " -S " --PURGE-DATA unknown; rc=$?
-check "J2 -s with --purge-data removes data/ and the emptied folder" '[ $rc = 0 ] && removed && [ ! -e "$app" ]'
+check "J2 -s with --purge-data removes data/ and the emptied non-ASCII folder" '[ $rc = 0 ] && removed && [ ! -e "$app" ]'
 
 setup
 answers='press Terra Tab Return'
@@ -58,9 +59,10 @@ dialogs; rc=$?
 check "J3 No at the confirm dialog touches nothing" '[ $rc = 0 ] && untouched'
 
 setup
-answers='press Terra Return && press "^Cancel$" Tab Return && press "^OK$" Return'
+answers='press Terra Return && press "^Cancel$" Tab Return && press "^OK$" shift && sleep 3 && open=$(ls "$app") && xdotool key Return'
 dialogs; rc=$?
-check "J3 Yes then No purges data/ and shows the completion box" '[ $rc = 0 ] && removed && [ ! -e "$app" ]'
+check "J3 Yes then No purges data/ once the completion box is closed" \
+    '[ $rc = 0 ] && [[ $open == *Uninstall.exe* ]] && removed && [ ! -e "$app" ]'
 
 setup
 answers='press Terra Return && press "^Cancel$" Return && press "^OK$" Return'
