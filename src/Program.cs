@@ -51,10 +51,9 @@ namespace TerraCommercialUninstall
                     purgeData = true;
             }
 
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             // BaseDirectory ends with a separator; trimming it keeps paths like exeDir + "\data"
             // free of doubled slashes.
-            string exeDir = baseDir.TrimEnd('\\', '/');
+            string exeDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
             if (!silent)
             {
